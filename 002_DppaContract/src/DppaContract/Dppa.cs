@@ -1,0 +1,17 @@
+using System;
+using System.ServiceModel;
+
+namespace Intel.Cysafen.Dppa.Contract
+{
+    public static class DppaContract
+    {
+        public static NetTcpBinding GetNonSecureNetTcpBinding()
+        {
+            var ret = new NetTcpBinding();
+            ret.MaxReceivedMessageSize = 2147483647;
+            ret.MaxBufferSize = Int32.MaxValue;
+            ret.Security.Mode = SecurityMode.None;
+            return ret;
+        }
+    }
+}
