@@ -166,6 +166,7 @@ namespace Intel.Cysafen.Dppa.Shared
         public static void GrantAccessRight(String path)
         {
             // Grant access right to local users
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT) return;
             FileSecurity fileSecurity = File.GetAccessControl(path);
             fileSecurity.AddAccessRule(new FileSystemAccessRule("Users", FileSystemRights.Modify, AccessControlType.Allow));
             File.SetAccessControl(path, fileSecurity);
@@ -256,39 +257,39 @@ namespace Intel.Cysafen.Dppa.Shared
                 if (model == 0x8C)
                 {
                     // Amber Lake Y
-                    return CpuPlatform.AmberLakeYZ;
+                    return CpuPlatform.TGLUP3UP4;
                 }
 
                 if (model == 0x8D)
                 {
                     // Amber Lake U
-                    return CpuPlatform.AmberLakeU23e;
+                    return CpuPlatform.TGLH;
                 }
             }
 
             if (type == 0 && family == 6 && model == 0xA5 && stepping == 0x02)
             {
-                return CpuPlatform.ComenLakeU62;
+                return CpuPlatform.CMLH;
             }
 
             if (type == 0 && family == 6 && model == 0xA6 && (stepping == 0 || stepping == 1))
             {
-                return CpuPlatform.ComenLakeU42;
+                return CpuPlatform.CMLU6;
             }
 
             if (type == 0 && family == 6 && model == 0x8E && stepping == 0x0C)
             {
-                return CpuPlatform.ComenLakeU23e;
+                return CpuPlatform.CMLU4U2;
             }
 
             if (type == 0 && family == 6 && model == 0x7E && (stepping == 0x01 || stepping == 0x02 || stepping == 0x04 || stepping == 0x05))
             {
-                return CpuPlatform.IceLakeU28;
+                return CpuPlatform.ICL;
             }
 
             if (type == 0 && family == 6 && model == 0x8E && stepping == 0x0B)
             {
-                return CpuPlatform.IceLakeU15;
+                return CpuPlatform.WHL;
             }
 
             if (type == 0 && family == 6 && model == 0x9E)
@@ -296,25 +297,25 @@ namespace Intel.Cysafen.Dppa.Shared
                 if (stepping == 0x0A || stepping == 0x0D)
                 {
                     // Coffee Lake / Whiskey Lake H45/U42
-                    return CpuPlatform.WhiskeyLakeU42;
+                    return CpuPlatform.CFL;
                 }
             }
 
             if (type == 0 && family == 6 && model == 0x8E && stepping == 0x0A)
             {
-                return CpuPlatform.WhiskeyLakeU23e;
+                return CpuPlatform.KBLR;
             }
 
             if (type == 0 && family == 6 && model == 0x9E && stepping == 0x09)
             {
                 // Kaby Lake G41
-                return CpuPlatform.KabyLakeG41;
+                return CpuPlatform.KBLHS;
             }
 
             if (type == 0 && family == 6 && model == 0x8E && stepping == 0x09)
             {
                 // Kaby Lake R U22/23E
-                return CpuPlatform.KabyLakeRU22e;
+                return CpuPlatform.KBLYU;
             }
 
             return 0;

@@ -335,7 +335,7 @@ namespace Intel.Cysafen.Dppa.Service
             }
             catch (SQLiteException e)
             {
-                if (e.ResultCode == SQLiteErrorCode.NotADatabase)
+                if (e.ResultCode == SQLiteErrorCode.NotADb)
                 {
                     LogHandler.Verbose("Database encryption does not align with the key extracted from key file");
                     return result;

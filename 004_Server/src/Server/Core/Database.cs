@@ -9,7 +9,7 @@ namespace Intel.Cysafen.Dppa.Service.Core
         private static List<KeyValuePair<string, byte[]>> Databases =
             new List<KeyValuePair<string, byte[]>>();
 
-        internal static Int32 InitializeDatabase(string dbPath, byte[] obfPwd)
+        internal static Int32 InitializeDatabase(string dbPath, byte[] obfPwd = null)
         {
             Databases.Add(new KeyValuePair<string, byte[]>(dbPath, obfPwd));
             return Databases.Count - 1;

@@ -42,12 +42,12 @@ namespace Intel.Cysafen.Dppa.Service.Core
 
         private static FaultException<DppaServiceError> GetFaultException(Exception e)
         {
-            return new FaultException<DppaServiceError>(DppaServiceError.UnknownException, String.Format("{0}: {1}", e.GetType().Name, e.Message));
+            return new FaultException<DppaServiceError>(DppaServiceError.UnexpectedErrorOccurs, String.Format("{0}: {1}", e.GetType().Name, e.Message));
         }
 
         private static void ThrowIfException(DppaServiceError error)
         {
-            if (error != DppaServiceError.Success)
+            if (error != DppaServiceError.None)
             {
                 throw GetFaultException(error);
             }
@@ -70,8 +70,8 @@ namespace Intel.Cysafen.Dppa.Service.Core
                 record.SessionId,
                 record.Function,
                 record.Duration.ToString(@"ss\.ffff"),
-                record.ResultCode == DppaServiceError.Success ? "Success" :
-                record.ResultCode == DppaServiceError.UnknownException && e != null ? String.Format("{0}: {1}", e.GetType().Name, e.Message) :
+                record.ResultCode == DppaServiceError.None ? "Success" :
+                record.ResultCode == DppaServiceError.UnexpectedErrorOccurs && e != null ? String.Format("{0}: {1}", e.GetType().Name, e.Message) :
                 String.Format("Error: {0}", record.ResultCode));
         }
 
@@ -81,7 +81,7 @@ namespace Intel.Cysafen.Dppa.Service.Core
             record.Function = caller;
             record.BeginTime = Utilities.GetCurrentTime();
 
-            record.ResultCode = DppaServiceError.Success;
+            record.ResultCode = DppaServiceError.None;
             Exception exception = null;
             try
             {
@@ -94,7 +94,7 @@ namespace Intel.Cysafen.Dppa.Service.Core
             }
             catch (Exception e)
             {
-                record.ResultCode = DppaServiceError.UnknownException;
+                record.ResultCode = DppaServiceError.UnexpectedErrorOccurs;
                 exception = e;
                 throw GetFaultException(e);
             }
@@ -114,7 +114,7 @@ namespace Intel.Cysafen.Dppa.Service.Core
             record.Function = caller;
             record.BeginTime = Utilities.GetCurrentTime();
 
-            record.ResultCode = DppaServiceError.Success;
+            record.ResultCode = DppaServiceError.None;
             Exception exception = null;
             try
             {
@@ -127,7 +127,7 @@ namespace Intel.Cysafen.Dppa.Service.Core
             }
             catch (Exception e)
             {
-                record.ResultCode = DppaServiceError.UnknownException;
+                record.ResultCode = DppaServiceError.UnexpectedErrorOccurs;
                 exception = e;
                 throw GetFaultException(e);
             }
@@ -181,7 +181,7 @@ namespace Intel.Cysafen.Dppa.Service.Core
                 var systemInformation = SystemInformationExt.InitFromDatabase(sessionId);
                 if (systemInformation == null)
                 {
-                    throw GetFaultException(DppaServiceError.UnknownException);
+                    throw GetFaultException(DppaServiceError.UnexpectedErrorOccurs);
                 }
 
                 var maxTemperature = systemInformation.GetTjMax() - parser.GetOneNumeric(TatLogParserExt.HeaderTccOffset);
@@ -330,13 +330,13 @@ namespace Intel.Cysafen.Dppa.Service.Core
             {
                 if (existing.MachineId == machineId)
                 {
-                    throw GetFaultException(DppaServiceError.DuplicateSession);
+                    throw GetFaultException(DppaServiceError.MachineAlreadyHasOpenSession);
                 }
             }
 
             if (!Utilities.IsSupportedPlatform(cpuId, this.AllSupportedPlatform))
             {
-                throw GetFaultException(DppaServiceError.UnsupportedPlatform);
+                throw GetFaultException(DppaServiceError.CpuPlatformNotSupported);
             }
 
             var session = new Session();
@@ -358,17 +358,17 @@ namespace Intel.Cysafen.Dppa.Service.Core
             var session = SessionExt.InitFromDatabase(sessionId);
             if (session == null)
             {
-                throw GetFaultException(DppaServiceError.SessionNotExist);
+                throw GetFaultException(DppaServiceError.NoRequestedSessionFound);
             }
 
             if (!session.IsOpen)
             {
-                throw GetFaultException(DppaServiceError.SessionClosed);
+                throw GetFaultException(DppaServiceError.SessionIsAlreadyClosed);
             }
 
             if (session.MachineId != machineId)
             {
-                throw GetFaultException(DppaServiceError.MachineError);
+                throw GetFaultException(DppaServiceError.SessionAndMachineNotAligned);
             }
 
             CheckAndSetCurrentSession(sessionId);
@@ -381,12 +381,12 @@ namespace Intel.Cysafen.Dppa.Service.Core
             var session = SessionExt.InitFromDatabase(sessionId);
             if (session == null)
             {
-                throw GetFaultException(DppaServiceError.UnknownException);
+                throw GetFaultException(DppaServiceError.UnexpectedErrorOccurs);
             }
 
             if (!session.CloseSession())
             {
-                throw GetFaultException(DppaServiceError.SessionClosed);
+                throw GetFaultException(DppaServiceError.SessionIsAlreadyClosed);
             }
         }
 
@@ -410,7 +410,7 @@ namespace Intel.Cysafen.Dppa.Service.Core
                 var session = SessionExt.InitFromDatabase(sessions[index].SessionId);
                 if (session == null)
                 {
-                    throw GetFaultException(DppaServiceError.UnknownException);
+                    throw GetFaultException(DppaServiceError.UnexpectedErrorOccurs);
                 }
 
                 session.CloseSession();
@@ -452,7 +452,7 @@ namespace Intel.Cysafen.Dppa.Service.Core
             var sysInfo = SystemInformationExt.InitFromDatabase(sessionId);
             if (sysInfo == null)
             {
-                throw GetFaultException(DppaServiceError.SessionNotExist);
+                throw GetFaultException(DppaServiceError.NoRequestedSessionFound);
             }
 
             return sysInfo;
@@ -463,7 +463,7 @@ namespace Intel.Cysafen.Dppa.Service.Core
             var result = CinebenchResultExt.InitFromDatabase(cinebenchResultId);
             if (result == null)
             {
-                throw GetFaultException(DppaServiceError.ResultNotExist);
+                throw GetFaultException(DppaServiceError.NoRequestedCinebenchResultFound);
             }
 
             CheckSessionMachineAligned(result.SessionId, machineId);
@@ -476,7 +476,7 @@ namespace Intel.Cysafen.Dppa.Service.Core
             var result = Result3DMark11Ext.InitFromDatabase(result3DMark11Id);
             if (result == null)
             {
-                throw GetFaultException(DppaServiceError.Result3DMark11NotExist);
+                throw GetFaultException(DppaServiceError.NoRequested3DMark11ResultFound);
             }
 
             CheckSessionMachineAligned(result.SessionId, machineId);
@@ -489,7 +489,7 @@ namespace Intel.Cysafen.Dppa.Service.Core
             var test = ThermalTestExt.InitFromDatabase(thermalTestId);
             if (test == null)
             {
-                throw GetFaultException(DppaServiceError.TestNotExist);
+                throw GetFaultException(DppaServiceError.NoRequestedThermalTestFound);
             }
 
             CheckSessionMachineAligned(test.SessionId, machineId);
@@ -520,7 +520,7 @@ namespace Intel.Cysafen.Dppa.Service.Core
             }
             catch (InvalidDataException)
             {
-                throw GetFaultException(DppaServiceError.InvalidData3DMark11);
+                throw GetFaultException(DppaServiceError.File3DMark11NotValid);
             }
 
             result3DMark11.InsertDatabase();
@@ -542,7 +542,7 @@ namespace Intel.Cysafen.Dppa.Service.Core
             }
             catch (InvalidDataException)
             {
-                throw GetFaultException(DppaServiceError.InvalidDataTat);
+                throw GetFaultException(DppaServiceError.ThermalTestFileNotValid);
             }
 
             thermalTest.InsertDatabase();
@@ -1384,7 +1384,7 @@ namespace Intel.Cysafen.Dppa.Service.Core
             var minThermalTest = ThermalTestExt.InitFromDatabase(input[thermalCoolingCapability].Id);
             if (minThermalTest == null)
             {
-                throw GetFaultException(DppaServiceError.UnknownException);
+                throw GetFaultException(DppaServiceError.UnexpectedErrorOccurs);
             }
 
             if (minThermalTest.WorkloadStartIndex < 0 || minThermalTest.WorkloadSkinBalanceIndex < 0)
@@ -1414,7 +1414,7 @@ namespace Intel.Cysafen.Dppa.Service.Core
                 var thermalTest = ThermalTestExt.InitFromDatabase(input[pl1].Id);
                 if (thermalTest == null)
                 {
-                    throw GetFaultException(DppaServiceError.UnknownException);
+                    throw GetFaultException(DppaServiceError.UnexpectedErrorOccurs);
                 }
 
                 if (thermalTest.WorkloadStartIndex <= 0)
@@ -1440,7 +1440,7 @@ namespace Intel.Cysafen.Dppa.Service.Core
             var sysInfo = SystemInformationExt.InitFromDatabase(sessionId);
             if (sysInfo == null)
             {
-                throw GetFaultException(DppaServiceError.UnknownException);
+                throw GetFaultException(DppaServiceError.UnexpectedErrorOccurs);
             }
 
             double optimizedPower = 0;
@@ -1493,7 +1493,7 @@ namespace Intel.Cysafen.Dppa.Service.Core
             var systemInformation = SystemInformationExt.InitFromDatabase(sessionId);
             if (systemInformation == null)
             {
-                throw GetFaultException(DppaServiceError.UnknownException);
+                throw GetFaultException(DppaServiceError.UnexpectedErrorOccurs);
             }
 
             if (BasicFunc.IsFloatEqual(maxSearchPower, 0))
@@ -1573,7 +1573,7 @@ namespace Intel.Cysafen.Dppa.Service.Core
             var sysInfo = SystemInformationExt.InitFromDatabase(sessionId);
             if (sysInfo == null)
             {
-                throw GetFaultException(DppaServiceError.UnknownException);
+                throw GetFaultException(DppaServiceError.UnexpectedErrorOccurs);
             }
 
             var sortedValidPl1 = GetSortedValidThermalTest(sessionId, testTemperature);
@@ -1598,43 +1598,43 @@ namespace Intel.Cysafen.Dppa.Service.Core
         // DptfParametersWithCheck
         private DptfSetting _calculateDptfParameters(int minThermalTestId, int maxThermalTestId, string participant, string machineId, double stepSize, bool ignoreWarning)
         {
-            DppaServiceError serviceError = DppaServiceError.Success;
+            DppaServiceError serviceError = DppaServiceError.None;
 
             var minThermalTest = _queryThermalTest(minThermalTestId, machineId);
             var maxThermalTest = _queryThermalTest(maxThermalTestId, machineId);
 
             if (minThermalTest.SystemSetting.GetEffectivePl1() >= maxThermalTest.SystemSetting.GetEffectivePl1())
             {
-                serviceError |= DppaServiceError.InvalidCombination;
+                serviceError |= DppaServiceError.ThermalTestPowerSettingNotValid;
             }
 
             if (!BasicFunc.IsFloatEqual(minThermalTest.TestTemperature, maxThermalTest.TestTemperature))
             {
-                serviceError |= DppaServiceError.TemperatureNotMatch;
+                serviceError |= DppaServiceError.TestTemperatureNotAligned;
             }
 
             // hittcc
             if (minThermalTest.HitTcc)
             {
-                serviceError |= DppaServiceError.TccHitOnMinSetting;
+                serviceError |= DppaServiceError.CpuTemperatureHitTcc;
             }
 
             // workload detection
             if (minThermalTest.WorkloadStartIndex < 0 || maxThermalTest.WorkloadStartIndex < 0)
             {
-                serviceError |= DppaServiceError.NoWorkloadDetection;
+                serviceError |= DppaServiceError.ThermalTestMissingValidWorkload;
             }
 
             // hit platform power or not
             if (!minThermalTest.CheckPower() || !maxThermalTest.CheckPower())
             {
-                serviceError |= DppaServiceError.HitPlatformPower;
+                serviceError |= DppaServiceError.ThermalTestPowerAndSettingNotAligned;
             }
 
             // skin temperature jump
             if (minThermalTest.WorkloadSkinTemperature < 0)
             {
-                serviceError |= DppaServiceError.SkinTemperatureJump;
+                serviceError |= DppaServiceError.ThermalTestSkinTemperatureNotBalanced;
             }
 
             ThrowIfException(serviceError);
@@ -1643,12 +1643,12 @@ namespace Intel.Cysafen.Dppa.Service.Core
             {
                 if (!minThermalTest.CheckPreworkloadSkinTemperature(maxThermalTest.PreworkloadSkinTemperature))
                 {
-                    serviceError |= DppaServiceError.SkinTemperatureMatchWarning;
+                    serviceError |= DppaServiceError.ThermalTestPreworkloadSkinTemperatureNotAligned;
                 }
 
                 if (!minThermalTest.AmbientIsStable || !maxThermalTest.AmbientIsStable)
                 {
-                    serviceError |= DppaServiceError.AmbientWarning;
+                    serviceError |= DppaServiceError.ThermalTestAmbientIsNotStable;
                 }
             }
 
@@ -1660,7 +1660,7 @@ namespace Intel.Cysafen.Dppa.Service.Core
                 maxSensorFiltered = GetSensorTemperatureFiltered(maxThermalTestId, participant);
             } catch (KeyNotFoundException)
             {
-                serviceError |= DppaServiceError.ParticipantNotFound;
+                serviceError |= DppaServiceError.ThermalTestParticipantNotExist;
             }
 
             ThrowIfException(serviceError);
@@ -1672,7 +1672,7 @@ namespace Intel.Cysafen.Dppa.Service.Core
 
                 if (Math.Abs(minPreSensorSkinAveTemp - maxPreSensorSkinAveTemp) < AppData.PreworkloadSensorTemperatureDifferenceThreshold)
                 {
-                    serviceError |= DppaServiceError.SensorPreworkloadTempCloseWarning;
+                    serviceError |= DppaServiceError.ThermalTestPreworkloadSensorTemperatureNotAligned;
                 }
             }
 
@@ -1681,7 +1681,7 @@ namespace Intel.Cysafen.Dppa.Service.Core
             GetStableTemperature(minSensorFiltered, minThermalTest.WorkloadStartIndex, AppData.StableTemperatureWindow, AppData.StableSensorTemperatureThreshold, out dummy, out minStableSensorTemp);
             if (minStableSensorTemp < 0)
             {
-                serviceError |= DppaServiceError.SensorTemperatureJump;
+                serviceError |= DppaServiceError.ThermalTestSensorTemperatureNotBalanced;
             }
 
             ThrowIfException(serviceError);
@@ -1723,7 +1723,7 @@ namespace Intel.Cysafen.Dppa.Service.Core
 
             if (samplePeriod < 0 || samplePeriod > 600)
             {
-                serviceError |= DppaServiceError.InvalidSamplePeriod;
+                serviceError |= DppaServiceError.UnexpectedSamplePeriod;
                 ThrowIfException(serviceError);
             }
 
