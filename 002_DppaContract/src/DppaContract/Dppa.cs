@@ -10,6 +10,7 @@ namespace Intel.Cysafen.Dppa.Contract
             var ret = new NetTcpBinding();
             ret.MaxReceivedMessageSize = 2147483647;
             ret.MaxBufferSize = Int32.MaxValue;
+            ret.ReaderQuotas.MaxArrayLength = Int32.MaxValue;
             ret.Security.Mode = SecurityMode.None;
             return ret;
         }

@@ -95,7 +95,7 @@ namespace Intel.Cysafen.Dppa.Service.Core
         {
             return @"SELECT `Id`, `SessionId`, `SettingId`, `AmbientIsStable`, `WorkloadStartIndex`,
                         `HitTcc`, `WorkloadAveragePower`, `WorkloadSkinBalanceIndex`,
-                        `WorkloadSkinTemperature`, `PreworkloadSkinTemperature` FROM `ThermalTest`";
+                        `WorkloadSkinTemperature`, `PreworkloadSkinTemperature`, `TestTemperature` FROM `ThermalTest`";
         }
 
         static ThermalTest GetOneThermalTest(SQLiteDataReader reader)
@@ -114,6 +114,7 @@ namespace Intel.Cysafen.Dppa.Service.Core
             thermalTest.WorkloadSkinBalanceIndex = reader.GetInt32(iKey++);
             thermalTest.WorkloadSkinTemperature = reader.GetDouble(iKey++);
             thermalTest.PreworkloadSkinTemperature = reader.GetDouble(iKey++);
+            thermalTest.TestTemperature = reader.GetDouble(iKey++);
 
             return thermalTest;
         }

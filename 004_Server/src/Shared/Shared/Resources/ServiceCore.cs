@@ -1477,7 +1477,7 @@ namespace Intel.Cysafen.Dppa.Service.Core
             setting.CPUWorkload = null;
             setting.GPUWorkload = null;
             setting.IdleSecond = AppData.StandardThermalTestIdleSecond;
-            setting.WorkloadSecond = AppData.StandardThermalTestIdleSecond;
+            setting.WorkloadSecond = AppData.StandardThermalTestWorkloadSecond;
             if (fastMode && balanceTime != 0)
             {
                 setting.WorkloadSecond = balanceTime;
