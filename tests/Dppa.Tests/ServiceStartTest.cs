@@ -1,5 +1,10 @@
 using System;
+using System.Data.SQLite;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
 using Intel.Cysafen.Dppa.Contract;
+using Intel.Cysafen.Dppa.Shared;
 using Xunit;
 
 namespace Intel.Cysafen.Dppa.Tests
@@ -19,6 +24,25 @@ namespace Intel.Cysafen.Dppa.Tests
             Assert.Equal(11, status.SupportedPlatform.Length);
             Assert.Contains(CpuPlatform.TGLH, status.SupportedPlatform);
             Assert.DoesNotContain(CpuPlatform.Unidentified, status.SupportedPlatform);
+        }
+
+        [Fact]
+        public void ServiceAnswersWhileAnotherConnectionWritesTheDatabase()
+        {
+            // as the log writer's connection does while it commits
+            var path = Path.Combine(Utilities.GenStorageFolder(), "dppa.db");
+            using (var writer = new SQLiteConnection(string.Format("Data Source={0};Enlist=False;", path)))
+            using (var begin = new SQLiteCommand("BEGIN EXCLUSIVE;", writer))
+            using (var commit = new SQLiteCommand("COMMIT;", writer))
+            {
+                writer.Open();
+                begin.ExecuteNonQuery();
+                var query = Task.Run(() => fixture.Client.QuerySessions(Guid.NewGuid().ToString(), false));
+                Thread.Sleep(1000);
+                commit.ExecuteNonQuery();
+
+                Assert.Empty(query.Result);
+            }
         }
     }
 }

@@ -28,7 +28,7 @@ namespace Intel.Cysafen.Dppa.Service.Core
 
         private string GetConnectionString()
         {
-            string ConnectionString = string.Format("Data Source={0};Foreign Keys=True;", DbPath);
+            string ConnectionString = string.Format("Data Source={0};Foreign Keys=True;Journal Mode=Wal;", DbPath);
             if (ObfPwd != null)
                 ConnectionString += string.Format("Password={0};", ObfPwd);
             return ConnectionString;
