@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Threading;
 using Intel.Cysafen.Dppa.Contract;
 using Intel.Cysafen.Dppa.Shared;
@@ -42,13 +41,13 @@ namespace Intel.Cysafen.Dppa.Tests
             var missing = Assert.Throws<InvalidDataException>(() => new TatLogParser(TatLog.Make(15, false, omit: "Power-Package Power(Watts)")).ValidateRequiredColumn());
             Assert.Contains("'Power-Package Power(Watts)'", missing.Message);
 
-            var log = Encoding.GetEncoding("iso-8859-1").GetString(TatLog.Make(15, false))
+            var log = TatLog.Encoding.GetString(TatLog.Make(15, false))
                 .Replace("Phidget-1-Thermocouple-1(", "Phidget-1-Thermocouple-7(").Replace("Phidget-1-Thermocouple-2(", "Phidget-1-Thermocouple-8(");
-            missing = Assert.Throws<InvalidDataException>(() => new TatLogParser(Encoding.GetEncoding("iso-8859-1").GetBytes(log)).ValidateRequiredColumn());
+            missing = Assert.Throws<InvalidDataException>(() => new TatLogParser(TatLog.Encoding.GetBytes(log)).ValidateRequiredColumn());
             Assert.Contains("Thermocouple", missing.Message);
 
-            log = Encoding.GetEncoding("iso-8859-1").GetString(TatLog.Make(15, false)).Replace("-temp(Degree C)", "-temperature");
-            var withoutParticipants = new TatLogParser(Encoding.GetEncoding("iso-8859-1").GetBytes(log));
+            log = TatLog.Encoding.GetString(TatLog.Make(15, false)).Replace("-temp(Degree C)", "-temperature");
+            var withoutParticipants = new TatLogParser(TatLog.Encoding.GetBytes(log));
             Assert.Throws<InvalidDataException>(() => withoutParticipants.ValidateRequiredColumn(true));
             withoutParticipants.ValidateRequiredColumn(false);
         }
@@ -56,7 +55,7 @@ namespace Intel.Cysafen.Dppa.Tests
         [Fact]
         public void OverridePowerSettingReadsEnabledLimitsFromDataRowFour()
         {
-            var lines = Encoding.GetEncoding("iso-8859-1").GetString(TatLog.Make(15, false)).Split(new[] { "\r\n", "\n" }, StringSplitOptions.None).ToList();
+            var lines = TatLog.Encoding.GetString(TatLog.Make(15, false)).Split(new[] { "\r\n", "\n" }, StringSplitOptions.None).ToList();
             var header = lines[0].Split(',').ToList();
             // lines[0] is the header and lines[1] the skipped row: data row 4 is lines[6]
             var row = lines[6].Split(',');
@@ -66,7 +65,7 @@ namespace Intel.Cysafen.Dppa.Tests
             lines.Insert(3, "a row,of another width");
 
             var setting = new PowerSetting { PeciPl1 = 1, MmioTau = 1 };
-            using (var parser = new TatLogParser(Encoding.GetEncoding("iso-8859-1").GetBytes(string.Join("\n", lines))))
+            using (var parser = new TatLogParser(TatLog.Encoding.GetBytes(string.Join("\n", lines))))
                 parser.OverridePowerSetting(setting);
 
             Assert.Equal(12.5, setting.MsrPl1);

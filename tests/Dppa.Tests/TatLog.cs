@@ -17,6 +17,7 @@ namespace Intel.Cysafen.Dppa.Tests
         public const string Participant = "SEN1";
         public const int SkinChannel = 1;
         public const int AmbientChannel = 2;
+        public static readonly Encoding Encoding = Encoding.GetEncoding("iso-8859-1");
 
         public static byte[] Make(double pl1, bool hitTcc, double testTemperature = 25, string omit = null)
         {
@@ -55,7 +56,7 @@ namespace Intel.Cysafen.Dppa.Tests
             log.AppendLine(string.Join(",", columns.Select(c => "unit")));
             for (int t = 0; t < Rows; t++)
                 log.AppendLine(string.Join(",", columns.Select(c => Convert.ToString(c.Value(t), CultureInfo.InvariantCulture))));
-            return Encoding.GetEncoding("iso-8859-1").GetBytes(log.ToString());
+            return Encoding.GetBytes(log.ToString());
         }
     }
 }

@@ -275,9 +275,7 @@ namespace Intel.Cysafen.Dppa.Client
                 parser.OverridePowerSetting(setting.PowerSetting);
             }
 
-            MessageBoxWait.Reset();
-            Logger.Information("Enter the fan speed (empty: none), then press OK");
-            MessageBoxWait.WaitOne();
+            AskOk("Enter the fan speed (empty: none)");
             var fanSpeed = Window.Dispatcher.Invoke(() => Window.FanSpeedTextBox.Text);
             setting.FanSpeed = String.IsNullOrWhiteSpace(fanSpeed) ? (int?)null : int.Parse(fanSpeed);
 
