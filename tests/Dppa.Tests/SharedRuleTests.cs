@@ -103,5 +103,48 @@ namespace Intel.Cysafen.Dppa.Tests
             Assert.Contains("broken", received[3].Message);
             Assert.Equal(1, failing);
         }
+
+        [Fact]
+        public void LoggerKeepsEveryEntryQueuedBehindASlowHandler()
+        {
+            var logger = Logger.GetInstance(4243);
+            var slow = new ManualResetEventSlim();
+            var received = 0;
+            logger.LogEvent += log => { slow.Wait(); Interlocked.Increment(ref received); };
+
+            for (int i = 0; i < 1100; i++)
+                logger.Information("entry {0}", i);
+            slow.Set();
+
+            for (int i = 0; i < 600 && received < 1100; i++)
+                Thread.Sleep(50);
+            Assert.Equal(1100, received);
+            logger.Dispose();
+        }
+
+        [Fact]
+        public void LoggerGetInstanceGivesConcurrentCallersOfAChannelOneLogger()
+        {
+            for (int channel = 5000; channel < 5050; channel++)
+            {
+                var loggers = new Logger[4];
+                Exception failure = null;
+                using (var start = new Barrier(loggers.Length))
+                {
+                    var threads = Enumerable.Range(0, loggers.Length).Select(i => new Thread(() =>
+                    {
+                        start.SignalAndWait();
+                        try { loggers[i] = Logger.GetInstance(channel); }
+                        catch (Exception e) { failure = e; }
+                    })).ToList();
+                    threads.ForEach(t => t.Start());
+                    threads.ForEach(t => t.Join());
+                }
+
+                Assert.Null(failure);
+                Assert.All(loggers, logger => Assert.Same(loggers[0], logger));
+                loggers[0].Dispose();
+            }
+        }
     }
 }

@@ -10,7 +10,7 @@ namespace Intel.Cysafen.Dppa.Shared
 
     public sealed class Logger : IDisposable
     {
-        private static int MAX_BUFFER_SIZE = 1000;
+        private static int MAX_BUFFER_SIZE = Int32.MaxValue;
         private static int MAX_OBSERVER_WAIT_TIME = 60000;
         private static Dictionary<int, Logger> instances = new Dictionary<int, Logger>();
 
@@ -26,12 +26,15 @@ namespace Intel.Cysafen.Dppa.Shared
 
         public static Logger GetInstance(int channel)
         {
-            if (!instances.ContainsKey(channel))
+            lock (instances)
             {
-                instances.Add(channel, new Logger());
-            }
+                if (!instances.ContainsKey(channel))
+                {
+                    instances.Add(channel, new Logger());
+                }
 
-            return instances[channel];
+                return instances[channel];
+            }
         }
 
         private void addToRemoveList(ref LogEventHandler[] toBeRemoved, LogEventHandler target)
