@@ -1,9 +1,12 @@
 using System;
 using System.Data.SQLite;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using Intel.Cysafen.Dppa.Contract;
+using Intel.Cysafen.Dppa.Service;
 using Intel.Cysafen.Dppa.Shared;
 using Xunit;
 
@@ -24,6 +27,17 @@ namespace Intel.Cysafen.Dppa.Tests
             Assert.Equal(11, status.SupportedPlatform.Length);
             Assert.Contains(CpuPlatform.TGLH, status.SupportedPlatform);
             Assert.DoesNotContain(CpuPlatform.Unidentified, status.SupportedPlatform);
+        }
+
+        [Fact]
+        public void TablesAreCreatedAfterTheTablesTheyReference()
+        {
+            Func<string, Type> table = name => typeof(ServiceMain).Assembly.GetType("Intel.Cysafen.Dppa.Service.Core." + name);
+            var rearrange = typeof(ServiceMain).GetMethod("RearrangeBuildOrder", BindingFlags.NonPublic | BindingFlags.Instance);
+
+            var order = (Type[])rearrange.Invoke(new ServiceMain(), new object[] { new[] { table("ThermalTestExt"), table("SystemSettingExt"), table("SessionInformationExt") } });
+
+            Assert.Equal(new[] { "SessionInformationExt", "SystemSettingExt", "ThermalTestExt" }, order.Select(type => type.Name));
         }
 
         [Fact]

@@ -55,6 +55,24 @@ namespace Intel.Cysafen.Dppa.Tests
         }
 
         [Fact]
+        public void SessionWithoutStoredSystemInformationStillAnswersItsOverview()
+        {
+            var machineId = Guid.NewGuid().ToString();
+            // the session is stored first; its system information fails to follow
+            Assert.Equal(DppaServiceError.UnexpectedErrorOccurs, ServiceFixture.Fault(() => Client.RegisterMachine(null, ServiceFixture.SupportedCpuId, machineId,
+                "Customer", "Project", "Clamshell", "ES", ServiceFixture.NewSetting(0, 15), 15)));
+            var session = Client.QuerySessions(machineId, true).Single();
+
+            var overview = Client.QuerySessionOverview(session.SessionId, machineId);
+            Assert.Equal(machineId, overview.MachineId);
+            Assert.Null(overview.Customer);
+            Assert.Equal(0, overview.MaxOperablePl1);
+            Assert.Equal(DppaServiceError.NoRequestedSessionFound, ServiceFixture.Fault(() => Client.QuerySystemInformation(session.SessionId, machineId)));
+
+            Client.CloseSession(session.SessionId, machineId);
+        }
+
+        [Fact]
         public void SessionQueriesRefuseAnotherMachinesId()
         {
             var machineId = Guid.NewGuid().ToString();

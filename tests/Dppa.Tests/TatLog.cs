@@ -19,7 +19,7 @@ namespace Intel.Cysafen.Dppa.Tests
         public const int AmbientChannel = 2;
         public static readonly Encoding Encoding = Encoding.GetEncoding("iso-8859-1");
 
-        public static byte[] Make(double pl1, bool hitTcc, double testTemperature = 25, string omit = null)
+        public static byte[] Make(double pl1, bool hitTcc, double testTemperature = 25, string omit = null, double sensorIdle = 40)
         {
             var columns = new List<KeyValuePair<string, Func<int, object>>>();
             Action<string, Func<int, object>> add = (name, value) => columns.Add(new KeyValuePair<string, Func<int, object>>(name, value));
@@ -45,7 +45,7 @@ namespace Intel.Cysafen.Dppa.Tests
             add("Phidget-1-Thermocouple-" + SkinChannel + "(Degree-C)", t => 30 + ramp(t, 600, pl1));
             add("Phidget-1-Thermocouple-" + AmbientChannel + "(Degree-C)", t => testTemperature);
             add("TCPU-PKG-temp(Degree C)", cpu);
-            add(Participant + "-temp(Degree C)", t => 40 + ramp(t, 300, pl1));
+            add(Participant + "-temp(Degree C)", t => sensorIdle + ramp(t, 300, pl1));
             // a column that no rule reads, noisy as real readings are: the compressed log is over 16 KB
             var noise = new Random(1);
             add("Power-IA Power(Watts)", t => noise.NextDouble());

@@ -16,9 +16,9 @@ namespace Intel.Cysafen.Dppa.Tests
         private IDppaService Client => fixture.Client;
         public ThermalJobTests(ServiceFixture fixture) { this.fixture = fixture; }
 
-        private ThermalTest Upload(Session session, double pl1, bool hitTcc, string omit = null, double testTemperature = TestTemperature)
+        private ThermalTest Upload(Session session, double pl1, bool hitTcc, string omit = null, double testTemperature = TestTemperature, double sensorIdle = 40)
         {
-            return Client.UploadThermalTest(Utilities.Compress(TatLog.Make(pl1, hitTcc, testTemperature, omit)), session.SessionId, session.MachineId,
+            return Client.UploadThermalTest(Utilities.Compress(TatLog.Make(pl1, hitTcc, testTemperature, omit, sensorIdle)), session.SessionId, session.MachineId,
                 ServiceFixture.NewSetting(session.SessionId, pl1), TatLog.SkinChannel, TatLog.AmbientChannel, testTemperature, TatLog.IdleSecond, 7200);
         }
 
@@ -76,10 +76,8 @@ namespace Intel.Cysafen.Dppa.Tests
             Assert.Equal(4 * 100 / 3, Client.GetTotalThermalTestProgress(session.SessionId, session.MachineId, TestTemperature, TuningPrecision, 0));
             Assert.Null(Suggest(session));
 
-            var warning = ServiceFixture.Fault(() => Client.CalculateDptfParameters(session.SessionId, session.MachineId, TatLog.Participant, TestTemperature, StepSize, false));
-            Assert.True(warning.HasFlag(DppaServiceError.ThermalTestPreworkloadSensorTemperatureNotAligned));
-
-            var dptf = Client.CalculateDptfParameters(session.SessionId, session.MachineId, TatLog.Participant, TestTemperature, StepSize, true);
+            // the 15 W and 17 W tests idle alike: there is no warning to ignore
+            var dptf = Client.CalculateDptfParameters(session.SessionId, session.MachineId, TatLog.Participant, TestTemperature, StepSize, false);
             Assert.Equal(15, dptf.MinPl1);
             Assert.Equal(17, dptf.MaxPl1);
             var psvt = dptf.PsvtSettings.Single();
@@ -89,6 +87,18 @@ namespace Intel.Cysafen.Dppa.Tests
             // the 15 W sensor settles near 55 °C; the 17 W test passes it (and the 15 W skin, 45 °C) earlier
             Assert.InRange(psvt.PassiveTemp, 54.8, 55);
             Assert.InRange(psvt.SamplePeriod, 170, 180);
+            Client.CloseSession(session.SessionId, session.MachineId);
+        }
+
+        [Fact]
+        public void DptfParametersWarnOfTestsThatIdleAtOtherSensorTemperatures()
+        {
+            var session = fixture.Register(Guid.NewGuid().ToString(), 15);
+            Upload(session, 15, false);
+            Upload(session, 17, false, sensorIdle: 45);
+
+            Assert.Equal(DppaServiceError.ThermalTestPreworkloadSensorTemperatureNotAligned,
+                ServiceFixture.Fault(() => Client.CalculateDptfParameters(session.SessionId, session.MachineId, TatLog.Participant, TestTemperature, StepSize, false)));
             Client.CloseSession(session.SessionId, session.MachineId);
         }
 

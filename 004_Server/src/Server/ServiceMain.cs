@@ -408,11 +408,11 @@ namespace Intel.Cysafen.Dppa.Service
                         {
                             if (level <= nameTable[type])
                                 level = nameTable[type] + 1;
-                            else
-                            {
-                                allow = false;
-                                break;
-                            }
+                        }
+                        else
+                        {
+                            allow = false;
+                            break;
                         }
                     }
                     if (allow)

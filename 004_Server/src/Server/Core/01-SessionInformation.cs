@@ -74,11 +74,12 @@ namespace Intel.Cysafen.Dppa.Service.Core
                 };
                 Int32 i = 0;
                 sessionOverview.MachineId = reader.GetString(i++);
-                sessionOverview.Customer = reader.GetString(i++);
-                sessionOverview.Project = reader.GetString(i++);
-                sessionOverview.SampleStage = reader.GetString(i++);
-                sessionOverview.ThermalCoolingCapability = reader.GetDouble(i++);
-                var setting = SystemSettingExt.InitFromDatabase(reader.GetInt32(i++));
+                sessionOverview.Customer = reader[i++] as String;
+                sessionOverview.Project = reader[i++] as String;
+                sessionOverview.SampleStage = reader[i++] as String;
+                sessionOverview.ThermalCoolingCapability = reader.GetNullOrDouble(i++) ?? 0;
+                var settingId = reader.GetNullOrInt(i++);
+                var setting = settingId.HasValue ? SystemSettingExt.InitFromDatabase(settingId.Value) : null;
                 if (setting != null)
                     sessionOverview.MaxOperablePl1 = setting.GetEffectivePl2();
                 else
@@ -211,7 +212,7 @@ namespace Intel.Cysafen.Dppa.Service.Core
             using (var wrapper = SQLiteWrapper.Create())
             using (var reader = wrapper.ExecuteQuery(query, "@SessionId".Is(sessionId)))
             {
-                if (!reader.Read())
+                if (!reader.Read() || reader.IsDBNull(0))
                     return null;
                 Int32 i = 0;
                 var sysInfo = new SystemInformation

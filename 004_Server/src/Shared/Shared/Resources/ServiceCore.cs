@@ -1670,7 +1670,7 @@ namespace Intel.Cysafen.Dppa.Service.Core
                 var minPreSensorSkinAveTemp = GetAverage(minSensorFiltered, minThermalTest.WorkloadStartIndex - AppData.PreworkloadTemperatureWindow, minThermalTest.WorkloadStartIndex - 1);
                 var maxPreSensorSkinAveTemp = GetAverage(maxSensorFiltered, maxThermalTest.WorkloadStartIndex - AppData.PreworkloadTemperatureWindow, maxThermalTest.WorkloadStartIndex - 1);
 
-                if (Math.Abs(minPreSensorSkinAveTemp - maxPreSensorSkinAveTemp) < AppData.PreworkloadSensorTemperatureDifferenceThreshold)
+                if (Math.Abs(minPreSensorSkinAveTemp - maxPreSensorSkinAveTemp) > AppData.PreworkloadSensorTemperatureDifferenceThreshold)
                 {
                     serviceError |= DppaServiceError.ThermalTestPreworkloadSensorTemperatureNotAligned;
                 }
