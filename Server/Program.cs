@@ -21,7 +21,7 @@ namespace Intel.Cysafen.Dppa.Service
         {
             using (ServiceMain dppaService = new ServiceMain())
             {
-                dppaService.LogHandler.LogEvent += new LogEventHandler(ConsolePrintLog);
+                dppaService.LogHandler.LogEvent += ConsolePrintLog;
                 if (dppaService.StartService())
                 {
                     Console.WriteLine("Press 'q' to stop service");

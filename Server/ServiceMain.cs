@@ -71,7 +71,7 @@ namespace Intel.Cysafen.Dppa.Service
 
         internal bool IsRunning { get { return isRunning; } }
 
-        private Core.DbLogHandler DbHandler;
+        private DbLogHandler DbHandler;
 
         private DateTime StartTime;
 
@@ -217,7 +217,7 @@ namespace Intel.Cysafen.Dppa.Service
 
             LogHandler.Verbose("Attach logging to database");
             DbHandler = new DbLogHandler();
-            LogHandler.LogEvent += new LogEventHandler(DbHandler.HandleLog);
+            LogHandler.LogEvent += DbHandler.HandleLog;
 
             StartTime = Utilities.GetCurrentTime();
             AllSupportedPlatform = Utilities.GetAllSupportedPlatform();
@@ -390,7 +390,7 @@ namespace Intel.Cysafen.Dppa.Service
                 typeTable.Add(new KeyValuePair<Type, Type[]>(type, type.GetCustomAttribute<TableProviderAttribute>().Dependence));
             }
 
-            Dictionary<Type, int> nameTable = new Dictionary<Type, int>();
+            Dictionary<Type, int> levelTable = new Dictionary<Type, int>();
             List<Type> newTypes = new List<Type>();
             while (typeTable.Count > 0)
             {
@@ -404,10 +404,10 @@ namespace Intel.Cysafen.Dppa.Service
                     bool allow = true;
                     foreach (Type type in item.Value)
                     {
-                        if (nameTable.ContainsKey(type))
+                        if (levelTable.ContainsKey(type))
                         {
-                            if (level <= nameTable[type])
-                                level = nameTable[type] + 1;
+                            if (level <= levelTable[type])
+                                level = levelTable[type] + 1;
                         }
                         else
                         {
@@ -421,7 +421,7 @@ namespace Intel.Cysafen.Dppa.Service
                 if (index >= typeTable.Count)
                     return null;
 
-                nameTable.Add(typeTable[index].Key, level);
+                levelTable.Add(typeTable[index].Key, level);
                 newTypes.Add(typeTable[index].Key);
                 typeTable.RemoveAt(index);
             }

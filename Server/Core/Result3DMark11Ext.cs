@@ -37,8 +37,8 @@ namespace Intel.Cysafen.Dppa.Service.Core
         {
             using (var wrapper = SQLiteWrapper.Create())
             {
-                String query_0 = @"INSERT INTO `Result3DMark11` (`CompressedRaw`) VALUES (@CompressedRaw);";
-                wrapper.ExecuteCommand(query_0, SQLiteExtension.Is("@CompressedRaw", rawData));
+                String query = @"INSERT INTO `Result3DMark11` (`CompressedRaw`) VALUES (@CompressedRaw);";
+                wrapper.ExecuteCommand(query, SQLiteExtension.Is("@CompressedRaw", rawData));
                 return wrapper.GetLastInsertId();
             }
         }
@@ -48,16 +48,16 @@ namespace Intel.Cysafen.Dppa.Service.Core
             result.SystemSetting.InsertDatabaseOrSetId();
             using (var wrapper = SQLiteWrapper.Create())
             {
-                String query_0 = @"UPDATE `Result3DMark11` SET
+                String query = @"UPDATE `Result3DMark11` SET
                                         `SessionId` = @SessionId,
                                         `SettingId` = @SettingId
                                         WHERE `Id` = @Id;";
-                wrapper.ExecuteCommand(query_0,
+                wrapper.ExecuteCommand(query,
                     SQLiteExtension.Is("@Id", result.Id),
                     SQLiteExtension.Is("@SessionId", result.SessionId),
                     SQLiteExtension.Is("@SettingId", result.SystemSetting.Id));
 
-                query_0 = @"INSERT INTO `Score3DMark11` (
+                query = @"INSERT INTO `Score3DMark11` (
                                 `ResultId`, `TotalScore`, `GraphicsScore`, `PhysicsScore`,
                                 `CombinedScore`, `GraphicsTest1Fps`, `GraphicsTest2Fps`,
                                 `GraphicsTest3Fps`, `GraphicsTest4Fps`, `PhysicsTestFps`,
@@ -68,7 +68,7 @@ namespace Intel.Cysafen.Dppa.Service.Core
                                 @CombinedTestFps);";
                 for (int i = 0; i < result.Scores.Count; i++)
                 {
-                    wrapper.ExecuteCommand(query_0,
+                    wrapper.ExecuteCommand(query,
                         SQLiteExtension.Is("@ResultId", result.Id),
                         SQLiteExtension.Is("@TotalScore", result.Scores[i].TotalScore),
                         SQLiteExtension.Is("@GraphicsScore", result.Scores[i].GraphicsScore),
@@ -89,8 +89,8 @@ namespace Intel.Cysafen.Dppa.Service.Core
             using (var wrapper = SQLiteWrapper.Create())
             {
                 var result = new Result3DMark11();
-                var query0 = @"SELECT `SessionId`, `SettingId` FROM `Result3DMark11` WHERE `Id` = @Id;";
-                using (var reader = wrapper.ExecuteQuery(query0,
+                var query = @"SELECT `SessionId`, `SettingId` FROM `Result3DMark11` WHERE `Id` = @Id;";
+                using (var reader = wrapper.ExecuteQuery(query,
                     SQLiteExtension.Is("@Id", result3DMark11Id)))
                 {
                     if (reader.Read() == false)
@@ -101,10 +101,10 @@ namespace Intel.Cysafen.Dppa.Service.Core
                     result.SystemSetting = SystemSettingExt.InitFromDatabase(reader.GetInt32(i++));
                 }
 
-                query0 = @"SELECT `TotalScore`, `GraphicsScore`, `PhysicsScore`, `CombinedScore`,
+                query = @"SELECT `TotalScore`, `GraphicsScore`, `PhysicsScore`, `CombinedScore`,
                                 `GraphicsTest1Fps`, `GraphicsTest2Fps`, `GraphicsTest3Fps`, `GraphicsTest4Fps`,
                                 `PhysicsTestFps`, `CombinedTestFps` FROM `Score3DMark11` WHERE `ResultId` = @ResultId;";
-                using (var reader = wrapper.ExecuteQuery(query0,
+                using (var reader = wrapper.ExecuteQuery(query,
                     SQLiteExtension.Is("@ResultId", result3DMark11Id)))
                 {
                     while (reader.Read())
@@ -130,13 +130,13 @@ namespace Intel.Cysafen.Dppa.Service.Core
 
         internal static Overview3DMark11[] QuerySessionOverview(int sessionId)
         {
-            var query0 = @"SELECT `Result3DMark11`.`Id`, `Result3DMark11`.`SettingId`, COUNT(`Score3DMark11`.`Id`)
+            var query = @"SELECT `Result3DMark11`.`Id`, `Result3DMark11`.`SettingId`, COUNT(`Score3DMark11`.`Id`)
                                     FROM `Result3DMark11`, `Score3DMark11`
                                     WHERE `Result3DMark11`.`SessionId` = @SessionId
                                     AND `Result3DMark11`.`Id` = `Score3DMark11`.`ResultId`
                                     GROUP BY `Result3DMark11`.`Id`;";
             using (var wrapper = SQLiteWrapper.Create())
-            using (var reader = wrapper.ExecuteQuery(query0,
+            using (var reader = wrapper.ExecuteQuery(query,
                 SQLiteExtension.Is("@SessionId", sessionId)))
             {
                 var overviews = new List<Overview3DMark11>();

@@ -902,7 +902,7 @@ namespace Intel.Cysafen.Dppa.Service.Core
         }
 
         // originally designed to smooth the thermal phidget
-        private static double?[] GetLowPassFiltered(double?[] input, double filterRatio = 0.2)
+        private static double?[] GetLowPassFiltered(double?[] input, double filterRatio = defaultFilterRatio)
         {
             var result = new double?[input.Length];
 
@@ -927,30 +927,12 @@ namespace Intel.Cysafen.Dppa.Service.Core
                     continue;
                 }
 
-                double part1 = result[i - 1] ?? 0;
+                double previous = result[i - 1] ?? 0;
+                double smoothed = previous + filterRatio * ((input[i] - result[i - 1]) ?? 0);
 
-                double part2filterRatioPart;
-                double part2rising = input[i].Value;
-
-                double? part2Temp = result[i - 1];
-                double? part2Part2;
-
-                if (!part2Temp.HasValue)
+                if (Math.Abs(input[i].Value - smoothed) > filterRatio * input[i].Value)
                 {
-                    part2Part2 = null;
-                }
-                else
-                {
-                    part2Part2 = part2rising - part2Temp.Value;
-                }
-
-                double? part2 = part2Part2;
-
-                part2filterRatioPart = part1 + filterRatio * (part2 ?? 0);
-
-                if (Math.Abs(input[i].Value - part2filterRatioPart) > (filterRatio * input[i]) && (filterRatio * input[i] != null))
-                {
-                    result[i] = part2filterRatioPart;
+                    result[i] = smoothed;
                 }
                 else
                 {
@@ -1115,14 +1097,14 @@ namespace Intel.Cysafen.Dppa.Service.Core
         private int? GetTotalScore(Log3DMark11Parser m3d, int resultIndex)
         {
             var totalKey = "_3dmarkscore";
-            const string numberP = @"\w(\d+)";
+            const string numberPattern = @"\w(\d+)";
             if (m3d.Content[resultIndex].ContainsKey(totalKey))
             {
-                Regex numberR = new Regex(numberP);
-                Match numberM = numberR.Match(m3d.Content[resultIndex][totalKey]);
-                if (numberM.Success)
+                Regex numberRegex = new Regex(numberPattern);
+                Match numberMatch = numberRegex.Match(m3d.Content[resultIndex][totalKey]);
+                if (numberMatch.Success)
                 {
-                    return Int32.Parse(numberM.Groups[1].Value);
+                    return Int32.Parse(numberMatch.Groups[1].Value);
                 }
             }
 
@@ -1456,17 +1438,17 @@ namespace Intel.Cysafen.Dppa.Service.Core
 
             int balanceTime;
 
-            var checkedTestArrary = GetCheckedTccThermalTest(sortedValidPl1, sysInfo.ThermalCoolingCapability, sysInfo.GetTjMax(), participant, out balanceTime);
-            if (checkedTestArrary.Count == 0)
+            var checkedTests = GetCheckedTccThermalTest(sortedValidPl1, sysInfo.ThermalCoolingCapability, sysInfo.GetTjMax(), participant, out balanceTime);
+            if (checkedTests.Count == 0)
             {
                 optimizedPower = sysInfo.ThermalCoolingCapability;
             }
             else
             {
-                optimizedPower = GetPowerByBinarySearch(checkedTestArrary, maxSearchPower, maxOperablePl1, tuningPrecision);
+                optimizedPower = GetPowerByBinarySearch(checkedTests, maxSearchPower, maxOperablePl1, tuningPrecision);
             }
 
-            if (checkedTestArrary.ContainsKey(optimizedPower))    // already tested
+            if (checkedTests.ContainsKey(optimizedPower))    // already tested
             {
                 return null;
             }
@@ -1579,14 +1561,14 @@ namespace Intel.Cysafen.Dppa.Service.Core
             var sortedValidPl1 = GetSortedValidThermalTest(sessionId, testTemperature);
 
             int balanceTime;
-            var checkedTestArrary = GetCheckedTccThermalTest(sortedValidPl1, sysInfo.ThermalCoolingCapability, sysInfo.GetTjMax(), participant, out balanceTime);
+            var checkedTests = GetCheckedTccThermalTest(sortedValidPl1, sysInfo.ThermalCoolingCapability, sysInfo.GetTjMax(), participant, out balanceTime);
 
             // find max in false
             var maxFalse = Double.MinValue;
 
-            foreach (var pl1 in checkedTestArrary.Keys)
+            foreach (var pl1 in checkedTests.Keys)
             {
-                if ((maxFalse < pl1) && !checkedTestArrary[pl1])
+                if ((maxFalse < pl1) && !checkedTests[pl1])
                 {
                     maxFalse = pl1;
                 }
@@ -1713,9 +1695,9 @@ namespace Intel.Cysafen.Dppa.Service.Core
                 phidgetWorkloadFiltered = parser.GetNumericFiltered(key);
             }
 
-            var phidgetWorkloadFilteredFiltered = GetLowPassFiltered(phidgetWorkloadFiltered, defaultFilterRatio);
+            var phidgetWorkloadSmoothed = GetLowPassFiltered(phidgetWorkloadFiltered, defaultFilterRatio);
 
-            var minIndex = GetValueIndex(phidgetWorkloadFilteredFiltered, minThermalTest.WorkloadSkinTemperature, maxThermalTest.WorkloadStartIndex);
+            var minIndex = GetValueIndex(phidgetWorkloadSmoothed, minThermalTest.WorkloadSkinTemperature, maxThermalTest.WorkloadStartIndex);
             var maxIndex = GetValueIndex(maxSensorFiltered, minStableSensorTemp, maxThermalTest.WorkloadStartIndex);
 
             var maxPowerDiff = (maxThermalTest.SystemSetting.GetEffectivePl1() - minThermalTest.SystemSetting.GetEffectivePl1()) / stepSize - 1;

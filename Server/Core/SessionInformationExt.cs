@@ -49,9 +49,9 @@ namespace Intel.Cysafen.Dppa.Service.Core
         {
             var query = @"UPDATE `SessionInformation` SET `FinishTime` = @FinishTime
                                     WHERE `SessionId` = @SessionId AND `FinishTime` = @ZeroValue;";
-            using (var chamberCommand = SQLiteWrapper.Create())
+            using (var wrapper = SQLiteWrapper.Create())
             {
-                return chamberCommand.ExecuteCommand(query,
+                return wrapper.ExecuteCommand(query,
                     "@FinishTime".Is(Utilities.GetCurrentTime().Ticks),
                     "@SessionId".Is(session.SessionId),
                     "@ZeroValue".Is(DateTime.MinValue.Ticks)) > 0;
@@ -94,15 +94,15 @@ namespace Intel.Cysafen.Dppa.Service.Core
 
     static class SessionExt
     {
-        internal static int InsertDatabase(this Session sessionOverview)
+        internal static int InsertDatabase(this Session session)
         {
             string query = @"INSERT INTO `SessionInformation` (`MachineId`, `StartTime`, `FinishTime`) VALUES (@MachineId, @StartTime, @FinishTime);";
             using (var wrapper = SQLiteWrapper.Create())
             {
                 wrapper.ExecuteCommand(query,
-                    "@MachineId".Is(sessionOverview.MachineId),
-                    "@StartTime".Is(sessionOverview.StartTime.Ticks),
-                    "@FinishTime".Is(sessionOverview.FinishTime.Ticks));
+                    "@MachineId".Is(session.MachineId),
+                    "@StartTime".Is(session.StartTime.Ticks),
+                    "@FinishTime".Is(session.FinishTime.Ticks));
                 return wrapper.GetLastInsertId();
             }
         }
@@ -111,8 +111,8 @@ namespace Intel.Cysafen.Dppa.Service.Core
         {
             var query = @"SELECT `MachineId`, `StartTime`, `FinishTime` FROM `SessionInformation`
                                 WHERE `SessionId` = @SessionId;";
-            using (var chamberCommand = SQLiteWrapper.Create())
-            using (var reader = chamberCommand.ExecuteQuery(query, "@SessionId".Is(sessionId)))
+            using (var wrapper = SQLiteWrapper.Create())
+            using (var reader = wrapper.ExecuteQuery(query, "@SessionId".Is(sessionId)))
             {
                 if (!reader.Read())
                     return null;
