@@ -37,9 +37,9 @@ namespace Intel.Cysafen.Dppa.Contract
         public string DisplayName { get; private set; }
         public bool Supported { get; private set; }
 
-        internal PlatformInfoAttribute(string value, bool supported)
+        internal PlatformInfoAttribute(string displayName, bool supported)
         {
-            DisplayName = value;
+            DisplayName = displayName;
             Supported = supported;
         }
     }

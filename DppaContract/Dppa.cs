@@ -8,7 +8,7 @@ namespace Intel.Cysafen.Dppa.Contract
         public static NetTcpBinding GetNonSecureNetTcpBinding()
         {
             var ret = new NetTcpBinding();
-            ret.MaxReceivedMessageSize = 2147483647;
+            ret.MaxReceivedMessageSize = Int32.MaxValue;
             ret.MaxBufferSize = Int32.MaxValue;
             ret.ReaderQuotas.MaxArrayLength = Int32.MaxValue;
             ret.Security.Mode = SecurityMode.None;

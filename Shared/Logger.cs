@@ -70,10 +70,10 @@ namespace Intel.Cysafen.Dppa.Shared
                         handler(log);
                     });
 
-                    bool conplete = true;
+                    bool complete = true;
                     try
                     {
-                        conplete = invokeTask.Wait(MAX_OBSERVER_WAIT_TIME);
+                        complete = invokeTask.Wait(MAX_OBSERVER_WAIT_TIME);
                     }
                     catch (AggregateException exp)
                     {
@@ -81,7 +81,7 @@ namespace Intel.Cysafen.Dppa.Shared
                         Warning("Drop log event handler of type '{0}' due to exception '{1}': '{2}' occurs", handler.GetType(), exp.InnerException.GetType(), exp.InnerException.Message);
                     }
 
-                    if (!conplete)
+                    if (!complete)
                     {
                         addToRemoveList(ref toBeRemoved, handler);
                         Warning("Drop log event handler of type '{0}' due to taking more than {1} ms to record a log entry", handler.GetType(), MAX_OBSERVER_WAIT_TIME);

@@ -23,7 +23,7 @@ namespace Intel.Cysafen.Dppa.Shared
 
         private static byte[] GetData(Stream logStream)
         {
-            logStream.Seek(0, System.IO.SeekOrigin.Begin);
+            logStream.Seek(0, SeekOrigin.Begin);
             byte[] buffer = new byte[logStream.Length];
             logStream.Read(buffer, 0, buffer.Length);
             return buffer;
@@ -55,11 +55,11 @@ namespace Intel.Cysafen.Dppa.Shared
             }
         }
 
-        private void ProcessContent(MemoryStream buffer)
+        private void ProcessContent(MemoryStream stream)
         {
-            using (StreamReader stream = new StreamReader(buffer, Encoding.GetEncoding(TatLogParserExt.LogEncoding)))
+            using (StreamReader reader = new StreamReader(stream, Encoding.GetEncoding(TatLogParserExt.LogEncoding)))
             {
-                var columns = stream.ReadLine().Split(',');
+                var columns = reader.ReadLine().Split(',');
                 int expectedColumns = columns.Length;
                 for (int i = 0; i < columns.Length; ++i)
                 {
@@ -70,8 +70,8 @@ namespace Intel.Cysafen.Dppa.Shared
                     }
                 }
 
-                stream.ReadLine();
-                for (String line; (line = stream.ReadLine()) != null;)
+                reader.ReadLine();
+                for (String line; (line = reader.ReadLine()) != null;)
                 {
                     columns = line.Split(',');
                     if (columns.Length == expectedColumns)
@@ -147,7 +147,7 @@ namespace Intel.Cysafen.Dppa.Shared
 
         private bool ParseBoolean(string value)
         {
-            return value == "Yes" || value == "1" ? true : false;
+            return value == "Yes" || value == "1";
         }
 
         public bool[] GetBoolean(String column)
@@ -310,7 +310,7 @@ namespace Intel.Cysafen.Dppa.Shared
                 {
                     if (headerAttr.IsPattern)
                     {
-                        if (hasDptf || property.Name != "HeaderParticipantTemperature")
+                        if (hasDptf || property.Name != nameof(HeaderParticipantTemperature))
                         {
                             requiredPatternList.Add(headerAttr.Pattern);
                         }

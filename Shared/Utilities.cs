@@ -256,13 +256,13 @@ namespace Intel.Cysafen.Dppa.Shared
             {
                 if (model == 0x8C)
                 {
-                    // Amber Lake Y
+                    // Tiger Lake UP3/UP4
                     return CpuPlatform.TGLUP3UP4;
                 }
 
                 if (model == 0x8D)
                 {
-                    // Amber Lake U
+                    // Tiger Lake H
                     return CpuPlatform.TGLH;
                 }
             }
