@@ -80,16 +80,16 @@ namespace Intel.Cysafen.Dppa.Client
 
         private void getResolutionAndIgfxVersion()
         {
-            StringBuilder resoltuion = new StringBuilder();
+            StringBuilder resolution = new StringBuilder();
             foreach (ManagementObject row in getWMIResult("SELECT CurrentHorizontalResolution, CurrentVerticalResolution, CurrentRefreshRate, DriverVersion FROM Win32_VideoController WHERE Caption LIKE '%Intel%'"))
             {
-                resoltuion.Append(String.Format("{0}", row.Properties["CurrentHorizontalResolution"].Value));
-                resoltuion.Append(String.Format(" x {0}", row.Properties["CurrentVerticalResolution"].Value));
-                resoltuion.Append(String.Format(" @ {0} Hz", row.Properties["CurrentRefreshRate"].Value));
+                resolution.Append(String.Format("{0}", row.Properties["CurrentHorizontalResolution"].Value));
+                resolution.Append(String.Format(" x {0}", row.Properties["CurrentVerticalResolution"].Value));
+                resolution.Append(String.Format(" @ {0} Hz", row.Properties["CurrentRefreshRate"].Value));
                 this.IgfxVersion = String.Format("{0}", row.Properties["DriverVersion"].Value);
                 break;
             }
-            this.Resolution = resoltuion.ToString();
+            this.Resolution = resolution.ToString();
         }
 
         private void getDptfVersion()

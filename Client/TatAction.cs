@@ -30,7 +30,7 @@ namespace Intel.Cysafen.Dppa.Client
             cmd.Add(new XElement("NodeCount", this.Nodes.Length));
             for (Int32 index = 0; index < this.Nodes.Length; index++)
             {
-                cmd.Add(new XElement(String.Format("NodeArg"), this.Nodes[index]));
+                cmd.Add(new XElement("NodeArg", this.Nodes[index]));
             }
             cmd.Add(new XElement("CommandName", this.CommandName));
             if (null != this.Value)
@@ -56,11 +56,11 @@ namespace Intel.Cysafen.Dppa.Client
 
     internal class Delay : TatAction
     {
-        internal Int32 MiliSecond { get; set; }
-        internal Delay(Int32 miliSecond)
-            : base(null, "Delay", new String[] { }, null, miliSecond)
+        internal Int32 Millisecond { get; set; }
+        internal Delay(Int32 millisecond)
+            : base(null, "Delay", new String[] { }, null, millisecond)
         {
-            this.MiliSecond = miliSecond;
+            this.Millisecond = millisecond;
         }
     }
 
