@@ -46,7 +46,7 @@ namespace Intel.Cysafen.Dppa.Tests
             add("Phidget-1-Thermocouple-" + AmbientChannel + "(Degree-C)", t => testTemperature);
             add("TCPU-PKG-temp(Degree C)", cpu);
             add(Participant + "-temp(Degree C)", t => sensorIdle + ramp(t, 300, pl1));
-            // a column that no rule reads, noisy as real readings are: the compressed log is over 16 KB
+            // a column that nothing reads, noisy as real readings are: the compressed log is over 16 KB
             var noise = new Random(1);
             add("Power-IA Power(Watts)", t => noise.NextDouble());
             columns.RemoveAll(c => c.Key == omit);

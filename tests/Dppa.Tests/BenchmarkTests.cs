@@ -8,11 +8,11 @@ using Xunit;
 namespace Intel.Cysafen.Dppa.Tests
 {
     [Collection("Service")]
-    public class BenchmarkJobTests
+    public class BenchmarkTests
     {
         private readonly ServiceFixture fixture;
         private IDppaService Client => fixture.Client;
-        public BenchmarkJobTests(ServiceFixture fixture) { this.fixture = fixture; }
+        public BenchmarkTests(ServiceFixture fixture) { this.fixture = fixture; }
 
         private static byte[] Compressed(string text)
         {

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Intel.Cysafen.Dppa.Tests
 {
-    public class SharedRuleTests
+    public class SharedTests
     {
         [Theory]
         [InlineData("BFEBFBFF000806C0", CpuPlatform.TGLUP3UP4)]

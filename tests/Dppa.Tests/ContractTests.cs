@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Intel.Cysafen.Dppa.Tests
 {
-    public class ContractRuleTests
+    public class ContractTests
     {
         [Fact]
         public void SystemSettingEqualityComparesValuesNotParticipantOrder()

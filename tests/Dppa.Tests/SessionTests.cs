@@ -6,11 +6,11 @@ using Xunit;
 namespace Intel.Cysafen.Dppa.Tests
 {
     [Collection("Service")]
-    public class SessionJobTests
+    public class SessionTests
     {
         private readonly ServiceFixture fixture;
         private IDppaService Client => fixture.Client;
-        public SessionJobTests(ServiceFixture fixture) { this.fixture = fixture; }
+        public SessionTests(ServiceFixture fixture) { this.fixture = fixture; }
 
         [Fact]
         public void RegisterMachineStoresSessionSystemInformationAndDefaultSetting()

@@ -7,14 +7,14 @@ using Xunit;
 namespace Intel.Cysafen.Dppa.Tests
 {
     [Collection("Service")]
-    public class ThermalJobTests
+    public class ThermalTests
     {
         private const double TestTemperature = 25;
         private const double TuningPrecision = 1;
         private const double StepSize = 0.5;
         private readonly ServiceFixture fixture;
         private IDppaService Client => fixture.Client;
-        public ThermalJobTests(ServiceFixture fixture) { this.fixture = fixture; }
+        public ThermalTests(ServiceFixture fixture) { this.fixture = fixture; }
 
         private ThermalTest Upload(Session session, double pl1, bool hitTcc, string omit = null, double testTemperature = TestTemperature, double sensorIdle = 40)
         {
