@@ -28,9 +28,9 @@ namespace Intel.Cysafen.Dppa.Shared
         {
             lock (instances)
             {
-                if (!instances.ContainsKey(channel))
+                if (!instances.ContainsKey(channel) || instances[channel].disposedValue)
                 {
-                    instances.Add(channel, new Logger());
+                    instances[channel] = new Logger();
                 }
 
                 return instances[channel];

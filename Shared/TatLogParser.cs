@@ -41,7 +41,7 @@ namespace Intel.Cysafen.Dppa.Shared
                 throw new ArgumentException("Symbolic check failed: " + path);
             }
 
-            using (FileStream fileStream = new FileStream(path, FileMode.Open))
+            using (FileStream fileStream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 ProcessContent(GetData(fileStream));
             }

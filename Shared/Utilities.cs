@@ -141,7 +141,13 @@ namespace Intel.Cysafen.Dppa.Shared
             // Try to create folder
             if (!Directory.Exists(storageFolder))
             {
-                Directory.CreateDirectory(storageFolder);
+                try
+                {
+                    Directory.CreateDirectory(storageFolder);
+                }
+                catch (UnauthorizedAccessException)
+                {
+                }
                 if (!Directory.Exists(storageFolder))
                 {
                     // Fall back
@@ -210,7 +216,7 @@ namespace Intel.Cysafen.Dppa.Shared
                 foreach (var mo in objs)
                 {
                     var id = (string) mo["ProcessorId"];
-                    if (id.Length >= 8)
+                    if (id?.Length >= 8)
                     {
                         return id;
                     }

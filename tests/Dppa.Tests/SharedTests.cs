@@ -77,6 +77,16 @@ namespace Intel.Cysafen.Dppa.Tests
             Assert.Null(setting.PeciPl1);
             Assert.Null(setting.PeciPl2);
             Assert.Equal(TatLog.TccOffset, setting.TccOffset);
+
+            // the client reads a log by its path, while TAT may still hold it open for writing
+            var path = Path.GetTempFileName();
+            File.WriteAllText(path, string.Join("\n", lines), TatLog.Encoding);
+            setting = new PowerSetting();
+            using (new FileStream(path, FileMode.Open, FileAccess.Write, FileShare.Read))
+            using (var parser = new TatLogParser(path))
+                parser.OverridePowerSetting(setting);
+            File.Delete(path);
+            Assert.Equal(12.5, setting.MsrPl1);
         }
 
         [Fact]
@@ -120,6 +130,15 @@ namespace Intel.Cysafen.Dppa.Tests
                 Thread.Sleep(50);
             Assert.Equal(1100, received);
             logger.Dispose();
+
+            // the channel gets a working logger again after its logger is disposed
+            var again = Logger.GetInstance(4243);
+            again.LogEvent += log => Interlocked.Increment(ref received);
+            again.Information("after dispose");
+            for (int i = 0; i < 600 && received < 1101; i++)
+                Thread.Sleep(50);
+            Assert.Equal(1101, received);
+            again.Dispose();
         }
 
         [Fact]
