@@ -16,7 +16,11 @@ namespace Intel.Cysafen.Dppa.Contract
         }
         public static bool IsFloatEqual(double a, double b, int precision = 10000)
         {
-            return (int)(a * precision) == (int)(b * precision);
+            return Math.Round(a * precision) == Math.Round(b * precision);
+        }
+        public static int GetFloatHashCode(double? a, int precision = 10000)
+        {
+            return a.HasValue ? Math.Round(a.Value * precision).GetHashCode() : 0;
         }
     }
 
@@ -69,16 +73,16 @@ namespace Intel.Cysafen.Dppa.Contract
         public override int GetHashCode()
         {
             return
-                MsrPl1.GetHashCode()    ^
-                MsrTau.GetHashCode()    ^
-                MsrPl2.GetHashCode()    ^
-                MmioPl1.GetHashCode()   ^
-                MmioTau.GetHashCode()   ^
-                MmioPl2.GetHashCode()   ^
-                PeciPl1.GetHashCode()   ^
-                PeciTau.GetHashCode()   ^
-                PeciPl2.GetHashCode()   ^
-                TccOffset.GetHashCode();
+                BasicFunc.GetFloatHashCode(MsrPl1)    ^
+                BasicFunc.GetFloatHashCode(MsrTau)    ^
+                BasicFunc.GetFloatHashCode(MsrPl2)    ^
+                BasicFunc.GetFloatHashCode(MmioPl1)   ^
+                BasicFunc.GetFloatHashCode(MmioTau)   ^
+                BasicFunc.GetFloatHashCode(MmioPl2)   ^
+                BasicFunc.GetFloatHashCode(PeciPl1)   ^
+                BasicFunc.GetFloatHashCode(PeciTau)   ^
+                BasicFunc.GetFloatHashCode(PeciPl2)   ^
+                BasicFunc.GetFloatHashCode(TccOffset);
         }
 
         public object Clone()
@@ -211,9 +215,9 @@ namespace Intel.Cysafen.Dppa.Contract
             return
                 Source.GetHashCode() ^
                 Destination.GetHashCode() ^
-                SamplePeriod.GetHashCode() ^
-                PassiveTemp.GetHashCode() ^
-                StepSize.GetHashCode();
+                BasicFunc.GetFloatHashCode(SamplePeriod) ^
+                BasicFunc.GetFloatHashCode(PassiveTemp) ^
+                BasicFunc.GetFloatHashCode(StepSize);
         }
 
         public object Clone()
@@ -311,8 +315,8 @@ namespace Intel.Cysafen.Dppa.Contract
             return
                 GetListHash(Participants) ^
                 GetListHash(PsvtSettings) ^
-                MinPl1.GetHashCode() ^
-                MaxPl1.GetHashCode();
+                BasicFunc.GetFloatHashCode(MinPl1) ^
+                BasicFunc.GetFloatHashCode(MaxPl1);
         }
 
         public object Clone()

@@ -13,6 +13,14 @@ namespace Intel.Cysafen.Dppa.Tests
             same.DptfSetting.Participants.Reverse();
             Assert.True(setting == same);
             Assert.Equal(setting.GetHashCode(), ((SystemSetting)setting.Clone()).GetHashCode());
+            // equal settings find each other as keys; a rounding error just below a step still equals the step
+            var power = new PowerSetting { MsrPl1 = 15, TccOffset = 5 };
+            foreach (var near in new[] { 15.00001, 14.99999999 })
+            {
+                var other = new PowerSetting { MsrPl1 = near, TccOffset = 5 };
+                Assert.True(power == other);
+                Assert.Equal(power.GetHashCode(), other.GetHashCode());
+            }
 
             var otherPl1 = ServiceFixture.NewSetting(3, 15.001);
             var unsetPl1 = ServiceFixture.NewSetting(3, 15);
