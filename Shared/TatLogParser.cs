@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -100,7 +101,7 @@ namespace Intel.Cysafen.Dppa.Shared
             for (var i = 0; i < ret.Length; ++i)
             {
                 double value;
-                if (!double.TryParse(Content[i][columnIndex], out value))
+                if (!double.TryParse(Content[i][columnIndex], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value))
                 {
                     ret[i] = null;
                 }
@@ -121,7 +122,7 @@ namespace Intel.Cysafen.Dppa.Shared
             for (var i = 0; i < ret.Length; ++i)
             {
                 double value;
-                if (!double.TryParse(Content[i][columnIndex], out value))
+                if (!double.TryParse(Content[i][columnIndex], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value))
                 {
                     value = 0;
                 }
@@ -137,7 +138,7 @@ namespace Intel.Cysafen.Dppa.Shared
             var columnIndex = CheckAndGetColumnIndex(column);
 
             double value;
-            if (!double.TryParse(Content[TatLogParserExt.SingleValueRowIndex][columnIndex], out value))
+            if (!double.TryParse(Content[TatLogParserExt.SingleValueRowIndex][columnIndex], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value))
             {
                 value = 0;
             }

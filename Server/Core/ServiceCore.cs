@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
+using System.Globalization;
 using System.IO;
 using System.Runtime.CompilerServices;
 using System.ServiceModel;
@@ -1130,7 +1131,7 @@ namespace Intel.Cysafen.Dppa.Service.Core
             if (m3d.Content[resultIndex].ContainsKey(name))
             {
                 double value;
-                if (Double.TryParse(m3d.Content[resultIndex][name], out value))
+                if (Double.TryParse(m3d.Content[resultIndex][name], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value))
                 {
                     return value;
                 }
@@ -1404,12 +1405,14 @@ namespace Intel.Cysafen.Dppa.Service.Core
                     continue;
                 }
 
-                var parser = GetTatLogParser(thermalTest.Id);
-                var maxTemperature = tjMax - parser.GetOneNumeric(TatLogParserExt.HeaderTccOffset);
-                var cpuTemperature = parser.GetNumeric(TatLogParserExt.HeaderCpuTemperature);
-                var hitTcc = CheckTargetTemperatureHit(cpuTemperature, maxTemperature, thermalTest.WorkloadStartIndex + AppData.ExcludeTurboPeriod, thermalTest.WorkloadStartIndex + balanceTime, AppData.HitTccTimesThreshold);
-                
-                result.Add(pl1, hitTcc);
+                using (var parser = GetTatLogParser(thermalTest.Id))
+                {
+                    var maxTemperature = tjMax - parser.GetOneNumeric(TatLogParserExt.HeaderTccOffset);
+                    var cpuTemperature = parser.GetNumeric(TatLogParserExt.HeaderCpuTemperature);
+                    var hitTcc = CheckTargetTemperatureHit(cpuTemperature, maxTemperature, thermalTest.WorkloadStartIndex + AppData.ExcludeTurboPeriod, thermalTest.WorkloadStartIndex + balanceTime, AppData.HitTccTimesThreshold);
+
+                    result.Add(pl1, hitTcc);
+                }
             }
 
             return result;
@@ -1491,7 +1494,7 @@ namespace Intel.Cysafen.Dppa.Service.Core
                 round++;
             }
 
-            return GetSortedValidThermalTest(sessionId, testTemperature).Count * 100 / round;
+            return GetSortedValidThermalTest(sessionId, testTemperature).Count * 100 / Math.Max(round, 1);
         }
 
         public double GetTotalThermalTestProgress(int sessionId, string machineId, double testTemperature, double tuningPrecision, double maxSearchPower)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 using System.IO;
 using System.Text.RegularExpressions;
@@ -22,7 +23,7 @@ namespace Intel.Cysafen.Dppa.Service.Support
                     {
                         Match match = regex.Match(line);
                         if (match.Success)
-                            Content.Add(Double.Parse(match.Groups[1].Value));
+                            Content.Add(Double.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture));
                     }
                 }
             }

@@ -25,7 +25,8 @@ namespace Intel.Cysafen.Dppa.Tests
             var session = fixture.Register(Guid.NewGuid().ToString());
             var log = "CINEBENCH R15.0\r\nRendering (Multiple CPU) : 712.5 pts\r\nRendering (Single CPU) : 160.1 pts\r\nRendering (Multiple CPU) : 698 pts\r\n";
 
-            var uploaded = Client.UploadCinebenchResult(Compressed(log), session.SessionId, session.MachineId, ServiceFixture.NewSetting(session.SessionId, 17));
+            // the service reads the dotted scores alike where the decimal separator is a comma
+            var uploaded = ServiceFixture.InCommaLocale(() => Client.UploadCinebenchResult(Compressed(log), session.SessionId, session.MachineId, ServiceFixture.NewSetting(session.SessionId, 17)));
 
             Assert.Equal(new[] { 712.5, 698 }, uploaded.Scores.Select(s => s.Value));
             var stored = Client.QueryCinebenchResult(uploaded.Id, session.MachineId);
@@ -49,7 +50,7 @@ namespace Intel.Cysafen.Dppa.Tests
                 "<GraphicsTest4_fps>24.5</GraphicsTest4_fps><PhysicsTest_fps>25.5</PhysicsTest_fps><CombinedTest_fps>26.5</CombinedTest_fps>" +
                 "</result></results></benchmark>";
 
-            var uploaded = Client.Upload3DMark11Result(Compressed(xml), session.SessionId, session.MachineId, ServiceFixture.NewSetting(session.SessionId, 17));
+            var uploaded = ServiceFixture.InCommaLocale(() => Client.Upload3DMark11Result(Compressed(xml), session.SessionId, session.MachineId, ServiceFixture.NewSetting(session.SessionId, 17)));
 
             var stored = Client.Query3DMark11Result(uploaded.Id, session.MachineId).Scores.Single();
             Assert.Equal(4567, stored.TotalScore);

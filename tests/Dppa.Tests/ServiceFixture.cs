@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.ServiceModel;
 using Intel.Cysafen.Dppa.Contract;
 using Intel.Cysafen.Dppa.Service;
@@ -52,6 +53,21 @@ namespace Intel.Cysafen.Dppa.Tests
         {
             return Client.RegisterMachine(NewSystemData(), cpuId, machineId, "Customer", "Project", "Clamshell", "ES",
                 NewSetting(0, thermalCoolingCapability), thermalCoolingCapability);
+        }
+
+        // Calls the service as from a machine whose decimal separator is a comma.
+        public static T InCommaLocale<T>(Func<T> call)
+        {
+            var culture = CultureInfo.DefaultThreadCurrentCulture;
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                return call();
+            }
+            finally
+            {
+                CultureInfo.DefaultThreadCurrentCulture = culture;
+            }
         }
 
         public static DppaServiceError Fault(Action call)

@@ -65,8 +65,9 @@ namespace Intel.Cysafen.Dppa.Tests
             lines.Insert(3, "a row,of another width");
 
             var setting = new PowerSetting { PeciPl1 = 1, MmioTau = 1 };
+            // the log's dotted numbers read alike where the decimal separator is a comma
             using (var parser = new TatLogParser(TatLog.Encoding.GetBytes(string.Join("\n", lines))))
-                parser.OverridePowerSetting(setting);
+                ServiceFixture.InCommaLocale(() => { parser.OverridePowerSetting(setting); return setting; });
 
             Assert.Equal(12.5, setting.MsrPl1);
             Assert.Equal(28, setting.MsrTau);

@@ -112,6 +112,8 @@ namespace Intel.Cysafen.Dppa.Tests
                 ServiceFixture.Fault(() => Client.CalculateDptfParameters(session.SessionId, session.MachineId, TatLog.Participant, 35, StepSize, true)));
 
             Upload(session, 15, false);
+            // a search limit within one step of the cooling capability takes that one test
+            Assert.Equal(100, Client.GetTotalThermalTestProgress(session.SessionId, session.MachineId, TestTemperature, TuningPrecision, 15.5));
             // halfway to PL2 would be 20: the search stops at maxSearchPower; fast mode runs the workload until the skin settled
             var suggestion = Suggest(session, 18, true);
             Assert.Equal(18, suggestion.Pl1);
