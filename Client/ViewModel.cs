@@ -275,9 +275,14 @@ namespace Intel.Cysafen.Dppa.Client
                 parser.OverridePowerSetting(setting.PowerSetting);
             }
 
-            AskOk("Enter the fan speed (empty: none)");
-            var fanSpeed = Window.Dispatcher.Invoke(() => Window.FanSpeedTextBox.Text);
-            setting.FanSpeed = String.IsNullOrWhiteSpace(fanSpeed) ? (int?)null : int.Parse(fanSpeed);
+            String fanSpeed;
+            int value = 0;
+            do
+            {
+                AskOk("Enter the fan speed (empty: none)");
+                fanSpeed = Window.Dispatcher.Invoke(() => Window.FanSpeedTextBox.Text);
+            } while (!String.IsNullOrWhiteSpace(fanSpeed) && !Window.Dispatcher.Invoke(() => ReadNumber(Window.FanSpeedTextBox, "Fan Speed", out value)));
+            setting.FanSpeed = String.IsNullOrWhiteSpace(fanSpeed) ? (int?)null : value;
 
             setting.DptfSetting.Participants.AddRange(Dptf.Participants);
             return setting;
